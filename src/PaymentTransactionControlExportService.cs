@@ -273,7 +273,7 @@ namespace GALREVAN.OrderService.Business
         {
             switch (status)
             {
-                case PaymentStatusEnum.OnHold:
+                case PaymentStatusEnum.Pending:
                     return "Tạm hoãn thanh toán";
                 case PaymentStatusEnum.Paying:
                     return "Đang thanh toán";
@@ -281,7 +281,7 @@ namespace GALREVAN.OrderService.Business
                     return "Thanh toán thất bại";
                 case PaymentStatusEnum.Paid:
                     return "Đã thanh toán";
-                case PaymentStatusEnum.Confirmed:
+                case PaymentStatusEnum.ReConciled:
                     return "Giao dịch đã đối soát";
                 default:
                     return "Không xác định";

@@ -9,7 +9,6 @@ namespace GALREVAN.OrderService.Business
     using System.Drawing;
     using System.Collections.Generic;
     using Microsoft.AspNetCore.Http;
-    using Syncfusion.XlsIO.Parser.Biff_Records;
     using System.Linq;
     using System.Threading.Tasks;
     using GALREVAN.OrderService.Business.Shared;

@@ -170,11 +170,11 @@ namespace GALREVAN.OrderService.Business.Payment.Export
             // "unknown" label.
             return status switch
             {
-                PaymentStatusEnum.Postponded => "Tạm hoãn thanh toán",
-                PaymentStatusEnum.Processing => "Đang thanh toán",
-                PaymentStatusEnum.Failed => "Thanh toán thất bại",
+                PaymentStatusEnum.Pending => "Tạm hoãn thanh toán",
+                PaymentStatusEnum.Paying => "Đang thanh toán",
+                PaymentStatusEnum.PaymentFailed => "Thanh toán thất bại",
                 PaymentStatusEnum.Paid => "Đã thanh toán",
-                PaymentStatusEnum.Complete => "Giao dịch đã đối soát",
+                PaymentStatusEnum.ReConciled => "Giao dịch đã đối soát",
                 _ => "Không xác định"
             };
         }
