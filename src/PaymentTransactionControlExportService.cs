@@ -202,7 +202,7 @@ namespace GALREVAN.OrderService.Business
                         //so sanh khac nhau
                         worksheet.Range[$"H{i + curentRow2}"].CellStyle.Font.Color = (payments != null && payments.AutoCheckMatchResult?.SubmittedTimeMatch == true) ? ExcelKnownColors.Green : ExcelKnownColors.Red;
 
-                        worksheet.Range[$"I{i + curentRow2}"].Text = TranslatePaymentStatusToVietnamese(payments.TransactionControl.StatusEnumObj);
+                        worksheet.Range[$"I{i + curentRow2}"].Text = payments.TransactionControl == null ? null : TranslatePaymentStatusToVietnamese(payments.TransactionControl.StatusEnumObj);
                         worksheet.Range[$"I{i + curentRow2}"].CellStyle = ProductTableHeaderStyle;
                         worksheet.Range[$"I{i + curentRow2}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignCenter;
                         //so sanh khac nhau

@@ -564,7 +564,7 @@ namespace GALREVAN.OrderService.Business
                     fontSubmittedTime.Color = item?.AutoCheckMatchResult?.SubmittedTimeMatch == true ? ExcelKnownColors.Green : ExcelKnownColors.Red;
 
                     // Status - Thông tin thanh toán
-                    worksheet.Range["I" + (i + startMergeRow).ToString()].Text = this.TranslatePaymentStatusToVietnamese(item.StatusEnumObj.Value);
+                    worksheet.Range["I" + (i + startMergeRow).ToString()].Text = item.StatusEnumObj == null ? null : this.TranslatePaymentStatusToVietnamese(item.StatusEnumObj.Value);
                     worksheet.Range["I" + (i + startMergeRow).ToString()].CellStyle = primaryTableRowStyle;
                     worksheet.Range["I" + (i + startMergeRow).ToString()].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignCenter;
                     IFont fontStatusEnumObj = worksheet.Range["I" + (i + startMergeRow).ToString()].CellStyle.Font;
