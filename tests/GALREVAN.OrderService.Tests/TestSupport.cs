@@ -92,12 +92,13 @@ namespace GALREVAN.OrderService.Tests
         public static async Task ImportAndWaitAsync(this WebApplicationFactory<Program> app, HttpClient client, Guid applicationId, Guid periodId, byte[] file)
         {
             Assert.Equal(System.Net.HttpStatusCode.Accepted, (await client.ImportAsync(applicationId, periodId, file)).StatusCode);
-            for (int i = 0; i < 300 && !await app.QueryAsync<bool>("SELECT COALESCE(is_completed_upload_file, false) FROM transaction_control_period WHERE id = @periodId", new { periodId }); i++)
+            Func<Task<bool>> completed = () => app.QueryAsync<bool>("SELECT COALESCE(is_completed_upload_file, false) FROM transaction_control_period WHERE id = @periodId", new { periodId });
+            for (int i = 0; i < 300 && !await completed(); i++)
             {
                 await Task.Delay(100);
             }
 
-            Assert.True(await app.QueryAsync<bool>("SELECT COALESCE(is_completed_upload_file, false) FROM transaction_control_period WHERE id = @periodId", new { periodId }));
+            Assert.True(await completed());
         }
     }
 }
