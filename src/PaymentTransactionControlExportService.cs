@@ -44,10 +44,10 @@ namespace GALREVAN.OrderService.Business
             var outputStream = new MemoryStream();
             string folderPathTemplate = _environment.WebRootPath;
             string tempPathSource = Path.Combine(folderPathTemplate, "TemplateFile", @"2.Template_doi_soat_giao_dich.xlsx");
-            string tempPathVirtual = Path.Combine(folderPathTemplate, "TemplateFile", @"2.Template_doi_soat_giao_dich_virtual.xlsx");
+            string tempPathVirtual = Path.Combine(folderPathTemplate, "TemplateFile", $"2.Template_doi_soat_giao_dich_{Guid.NewGuid()}_virtual.xlsx");
             // The template is copied and the copy is opened, so edits and the open file handle
-            // never touch the source template. Passing true overwrites a copy left behind by an
-            // earlier run.
+            // never touch the source template. Each request copies to a name of its own, so
+            // concurrent exports never share a copy.
             File.Copy(tempPathSource, tempPathVirtual, true);
             ExcelEngine excelEngine = new ExcelEngine();
             excelEngine.Excel.DefaultVersion = ExcelVersion.Xlsx;
@@ -223,7 +223,7 @@ namespace GALREVAN.OrderService.Business
                 excelEngine.Dispose();
                 tempFile.Dispose();
                 File.Delete(tempPathVirtual);
-                return null;
+                throw;
             }
 
             // Saving happens after the try block, so an error thrown while saving is not caught by

@@ -171,7 +171,7 @@ namespace GALREVAN.OrderService.Business
                 MemoryStream ms = new MemoryStream();
                 string webRootPath = this._environment.WebRootPath;
                 string fullPath = Path.Combine(webRootPath, "TemplateFile", this.templateExportFileName + '.' + this._excelFormat);
-                string pathTempFile = Path.Combine(webRootPath, "TemplateFile", this.templateExportFileName + "_virtual" + '.' + this._excelFormat);
+                string pathTempFile = Path.Combine(webRootPath, "TemplateFile", this.templateExportFileName + "_" + Guid.NewGuid() + "_virtual" + '.' + this._excelFormat);
                 System.IO.File.Copy(fullPath, pathTempFile, true);
                 ExcelEngine excelEngine = new ExcelEngine();
                 excelEngine.Excel.DefaultVersion = this._excelVersion;
@@ -186,7 +186,7 @@ namespace GALREVAN.OrderService.Business
                     excelEngine.Dispose();
                     fileStream.Dispose();
                     System.IO.File.Delete(pathTempFile);
-                    return null;
+                    throw;
                 }
 
                 workbook.SaveAs(ms);
@@ -209,7 +209,7 @@ namespace GALREVAN.OrderService.Business
             }
 
             string templateFolder = Path.Combine(webRootPath, "TemplateFile");
-            string pathTempFile = EnsurePathInFolder(templateFolder, Path.Combine(templateFolder, fileName + "_virtual" + '.' + this._excelFormat));
+            string pathTempFile = EnsurePathInFolder(templateFolder, Path.Combine(templateFolder, fileName + "_" + Guid.NewGuid() + "_virtual" + '.' + this._excelFormat));
             string templatePath = EnsurePathInFolder(templateFolder, Path.Combine(templateFolder, fileName + '.' + this._excelFormat));
             System.IO.File.Copy(templatePath, pathTempFile, true);
             System.IO.File.SetAttributes(pathTempFile, FileAttributes.Normal);
@@ -669,6 +669,7 @@ namespace GALREVAN.OrderService.Business
             catch (Exception ex)
             {
                 excelEngine.Dispose();
+                throw;
             }
 
             return workbook;
@@ -714,7 +715,7 @@ namespace GALREVAN.OrderService.Business
                 return false;
             }
 
-            for (int i = 0; i < columnCount - 1; i++)
+            for (int i = 0; i < columnCount; i++)
             {
                 string colFileContent = sheet.Range[this.columnHeader[i] ?? ""].Value;
                 if (string.IsNullOrEmpty(colFileContent))
@@ -835,6 +836,7 @@ namespace GALREVAN.OrderService.Business
             }
             catch (Exception ex)
             {
+                excelEngine.Dispose();
                 isValidFile = false;
             }
             finally

@@ -43,6 +43,12 @@ namespace GALREVAN.OrderService.Tests
         private async Task<List<PaymentTransactionControlResponseModel>> ResultAsync(Guid periodId) =>
             JsonConvert.DeserializeObject<List<PaymentTransactionControlResponseModel>>(await client.GetStringAsync($"{Period(periodId)}/result"));
 
+        private async Task AssertConcurrentDownloadsSucceedAsync(string url)
+        {
+            HttpResponseMessage[] responses = await Task.WhenAll(Enumerable.Range(0, 8).Select(_ => client.GetAsync(url)));
+            Assert.All(responses, response => Assert.Equal(HttpStatusCode.OK, response.StatusCode));
+        }
+
         [Fact]
         public async Task J1_ExportPayments_WritesThePaymentsOfTheRange()
         {
@@ -58,6 +64,7 @@ namespace GALREVAN.OrderService.Tests
             Assert.Equal(1500000, sheet.Cell("E3").GetDouble());
             Assert.Equal(new[] { "FT-J1-2", "Giao dịch đã đối soát" }, new[] { sheet.Cell("A4").GetString(), sheet.Cell("G4").GetString() });
             Assert.True(sheet.Cell("A5").IsEmpty());
+            await AssertConcurrentDownloadsSucceedAsync($"{Api}/payments/export?fromDate=2026-03-01&toDate=2026-03-31");
         }
 
         [Fact]
@@ -84,6 +91,7 @@ namespace GALREVAN.OrderService.Tests
             Assert.Equal(Green, FontColor(sheet, "C4"));
             Assert.Equal(new[] { "FT-J2-2", "", "", "Lệch thanh toán" }, new[] { sheet.Cell("C5").GetString(), sheet.Cell("C6").GetString(), sheet.Cell("I6").GetString(), sheet.Cell("J5").GetString() });
             Assert.Equal(Red, FontColor(sheet, "C5"));
+            await AssertConcurrentDownloadsSucceedAsync($"{Api}/payments/transaction-control/export?fromDate=2026-03-01&toDate=2026-03-31");
         }
 
         [Fact]
@@ -92,6 +100,7 @@ namespace GALREVAN.OrderService.Tests
             using XLWorkbook workbook = await client.GetWorkbookAsync($"{Api}/transaction-control/template");
 
             Assert.Equal(TestData.ImportHeader, workbook.Worksheet(1).Row(1).Cells(1, 5).Select(c => c.GetString()));
+            await AssertConcurrentDownloadsSucceedAsync($"{Api}/transaction-control/template");
         }
 
         [Fact]
@@ -156,6 +165,7 @@ namespace GALREVAN.OrderService.Tests
             Assert.Equal(new[] { "FT-J7-1", "Khớp thanh toán" }, new[] { sheet.Cell("A3").GetString(), sheet.Cell("J3").GetString() });
             Assert.Equal(new[] { "", "", "FT-J7-2", "Đã thanh toán", "Lệch thanh toán" }, new[] { "C5", "I5", "C6", "I6", "J5" }.Select(c => sheet.Cell(c).GetString()));
             Assert.Equal(70000, sheet.Cell("G6").GetDouble());
+            await AssertConcurrentDownloadsSucceedAsync($"{Period(periodId)}/export");
         }
 
         [Fact]

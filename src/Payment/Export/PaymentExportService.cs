@@ -35,10 +35,10 @@ namespace GALREVAN.OrderService.Business.Payment.Export
             MemoryStream stream = new();
             var webRootPath = _environment.WebRootPath;
             string filePath = Path.Combine(webRootPath, "TemplateFile", "1.Template_bao_cao_thong_ke_giao_dich.xlsx");
-            string tempFileName = Path.Combine(webRootPath, "TemplateFile", $"1.Template_bao_cao_thong_ke_giao_dich_virtual.xlsx");
+            string tempFileName = Path.Combine(webRootPath, "TemplateFile", $"1.Template_bao_cao_thong_ke_giao_dich_{Guid.NewGuid()}_virtual.xlsx");
 
-            // The template is copied so the workbook is opened on a scratch file and the template
-            // itself is never modified; an existing copy is overwritten.
+            // The template is copied so the workbook is opened on a scratch file of this request's
+            // own and the template itself is never modified.
             File.Copy(filePath, tempFileName, true);
 
             var engine = new ExcelEngine();
@@ -116,7 +116,7 @@ namespace GALREVAN.OrderService.Business.Payment.Export
                 engine.Dispose();
                 fileStreamExcel.Dispose();
                 File.Delete(tempFileName);
-                return null;
+                throw;
             }
 
             // The stream is left positioned after the written data; a caller reading it must seek
