@@ -43,8 +43,8 @@ namespace GALREVAN.OrderService.Business
 
             var outputStream = new MemoryStream();
             string folderPathTemplate = _environment.WebRootPath;
-            string tempPathSource = Path.Combine(folderPathTemplate, "TemplateFile", @"2.Template_doi_soat_giao_dich.xlsx");
-            string tempPathVirtual = Path.Combine(folderPathTemplate, "TemplateFile", $"2.Template_doi_soat_giao_dich_{Guid.NewGuid()}_virtual.xlsx");
+            string tempPathSource = Path.Combine(folderPathTemplate, ITransactionControlImportExport.TemplateFolderName, @"2.Template_doi_soat_giao_dich.xlsx");
+            string tempPathVirtual = Path.Combine(folderPathTemplate, ITransactionControlImportExport.TemplateFolderName, $"2.Template_doi_soat_giao_dich_{Guid.NewGuid()}_virtual.xlsx");
             // The template is copied and the copy is opened, so edits and the open file handle
             // never touch the source template. Each request copies to a name of its own, so
             // concurrent exports never share a copy.

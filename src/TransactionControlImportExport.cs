@@ -58,7 +58,7 @@ namespace GALREVAN.OrderService.Business
 
             string filePath1 = TransactionControlHelper.GetTransactionControlPeriodFilePath(
                 _environment.WebRootPath,
-                "ImportFile",
+                ITransactionControlImportExport.ImportFolderName,
                 transactionControlPeriodEntity,
                 this._excelFormat);
 
@@ -82,7 +82,7 @@ namespace GALREVAN.OrderService.Business
 
             string filePath1 = TransactionControlHelper.GetTransactionControlPeriodFilePath(
                 _environment.WebRootPath,
-                "ImportFile",
+                ITransactionControlImportExport.ImportFolderName,
                 transactionControlPeriodEntity,
                 "txt");
 
@@ -161,7 +161,7 @@ namespace GALREVAN.OrderService.Business
 
             string filePath1 = TransactionControlHelper.GetTransactionControlPeriodFilePath(
                 _environment.WebRootPath,
-                "ImportFile",
+                ITransactionControlImportExport.ImportFolderName,
                 transactionControlPeriodEntity,
                 "txt");
 
@@ -170,8 +170,8 @@ namespace GALREVAN.OrderService.Business
                 string fileContent = System.IO.File.ReadAllText(filePath1);
                 MemoryStream ms = new MemoryStream();
                 string webRootPath = this._environment.WebRootPath;
-                string fullPath = Path.Combine(webRootPath, "TemplateFile", this.templateExportFileName + '.' + this._excelFormat);
-                string pathTempFile = Path.Combine(webRootPath, "TemplateFile", this.templateExportFileName + "_" + Guid.NewGuid() + "_virtual" + '.' + this._excelFormat);
+                string fullPath = Path.Combine(webRootPath, ITransactionControlImportExport.TemplateFolderName, this.templateExportFileName + '.' + this._excelFormat);
+                string pathTempFile = Path.Combine(webRootPath, ITransactionControlImportExport.TemplateFolderName, this.templateExportFileName + "_" + Guid.NewGuid() + "_virtual" + '.' + this._excelFormat);
                 System.IO.File.Copy(fullPath, pathTempFile, true);
                 ExcelEngine excelEngine = new ExcelEngine();
                 excelEngine.Excel.DefaultVersion = this._excelVersion;
@@ -208,7 +208,7 @@ namespace GALREVAN.OrderService.Business
                 fileName = fileName + "_" + typeTransactionControl;
             }
 
-            string templateFolder = Path.Combine(webRootPath, "TemplateFile");
+            string templateFolder = Path.Combine(webRootPath, ITransactionControlImportExport.TemplateFolderName);
             string pathTempFile = EnsurePathInFolder(templateFolder, Path.Combine(templateFolder, fileName + "_" + Guid.NewGuid() + "_virtual" + '.' + this._excelFormat));
             string templatePath = EnsurePathInFolder(templateFolder, Path.Combine(templateFolder, fileName + '.' + this._excelFormat));
             System.IO.File.Copy(templatePath, pathTempFile, true);
@@ -333,7 +333,7 @@ namespace GALREVAN.OrderService.Business
 
             var filePath1 = Path.Combine(
                 this._environment.WebRootPath,
-                "ImportFile",
+                ITransactionControlImportExport.ImportFolderName,
                 $"{periodId}.txt");
 
             foreach (var transactionControlValid in transactionControlsValid)
@@ -777,16 +777,16 @@ namespace GALREVAN.OrderService.Business
 
             // Create folder ImportFile for temporary (Run only once)
             var webRootPath = this._environment.WebRootPath;
-            if (!Directory.Exists(webRootPath + "//ImportFile"))
+            if (!Directory.Exists(webRootPath + "//" + ITransactionControlImportExport.ImportFolderName))
             {
-                Directory.CreateDirectory(webRootPath + "//ImportFile");
+                Directory.CreateDirectory(webRootPath + "//" + ITransactionControlImportExport.ImportFolderName);
             }
 
             var fileNameArr = file.FileName.Split(".");
 
             // Rename file import name to periodId and copy to folder ImportFile
-            string importFolder = Path.Combine(this._environment.WebRootPath, "ImportFile");
-            string fullPath = EnsurePathInFolder(importFolder, Path.Combine(this._environment.WebRootPath, "ImportFile", existPeriod.Id + "."
+            string importFolder = Path.Combine(this._environment.WebRootPath, ITransactionControlImportExport.ImportFolderName);
+            string fullPath = EnsurePathInFolder(importFolder, Path.Combine(this._environment.WebRootPath, ITransactionControlImportExport.ImportFolderName, existPeriod.Id + "."
                     + fileNameArr[fileNameArr.Length - 1]));
 
             string templateName = this.templateFileName;
@@ -796,8 +796,8 @@ namespace GALREVAN.OrderService.Business
             }
 
             string templateFileFullPath = EnsurePathInFolder(
-                Path.Combine(this._environment.WebRootPath, "TemplateFile"),
-                Path.Combine(this._environment.WebRootPath, "TemplateFile", templateName + "." + this._excelFormat));
+                Path.Combine(this._environment.WebRootPath, ITransactionControlImportExport.TemplateFolderName),
+                Path.Combine(this._environment.WebRootPath, ITransactionControlImportExport.TemplateFolderName, templateName + "." + this._excelFormat));
             ExcelEngine excelEngine = new ExcelEngine();
 
             excelEngine.Excel.DefaultVersion = this._excelVersion;

@@ -34,8 +34,8 @@ namespace GALREVAN.OrderService.Business.Payment.Export
 
             MemoryStream stream = new();
             var webRootPath = _environment.WebRootPath;
-            string filePath = Path.Combine(webRootPath, "TemplateFile", "1.Template_bao_cao_thong_ke_giao_dich.xlsx");
-            string tempFileName = Path.Combine(webRootPath, "TemplateFile", $"1.Template_bao_cao_thong_ke_giao_dich_{Guid.NewGuid()}_virtual.xlsx");
+            string filePath = Path.Combine(webRootPath, ITransactionControlImportExport.TemplateFolderName, "1.Template_bao_cao_thong_ke_giao_dich.xlsx");
+            string tempFileName = Path.Combine(webRootPath, ITransactionControlImportExport.TemplateFolderName, $"1.Template_bao_cao_thong_ke_giao_dich_{Guid.NewGuid()}_virtual.xlsx");
 
             // The template is copied so the workbook is opened on a scratch file of this request's
             // own and the template itself is never modified.
