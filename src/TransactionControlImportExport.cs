@@ -6,7 +6,6 @@ namespace GALREVAN.OrderService.Business
     using Microsoft.AspNetCore.Hosting;
     using System.IO;
     using Syncfusion.XlsIO;
-    using System.Drawing;
     using System.Collections.Generic;
     using Microsoft.AspNetCore.Http;
     using System.Linq;
@@ -14,7 +13,6 @@ namespace GALREVAN.OrderService.Business
     using GALREVAN.OrderService.Business.Shared;
     using Newtonsoft.Json;
     using System.Globalization;
-    using GALREVAN.OrderService.Business;
     using GALREVAN.Framework.Business;
     using GALREVAN.Framework.Hangfire;
     using Hangfire;
@@ -56,13 +54,13 @@ namespace GALREVAN.OrderService.Business
                 throw new ArgumentException(nameof(ExceptionMessageType.TransactionControlPeriodNotFound));
             }
 
-            string filePath1 = TransactionControlHelper.GetTransactionControlPeriodFilePath(
+            string filePath = TransactionControlHelper.GetTransactionControlPeriodFilePath(
                 _environment.WebRootPath,
                 ITransactionControlImportExport.ImportFolderName,
                 transactionControlPeriodEntity,
                 this._excelFormat);
 
-            using (FileStream fileStream = new FileStream(filePath1, FileMode.Open, FileAccess.ReadWrite))
+            using (FileStream fileStream = new FileStream(filePath, FileMode.Open, FileAccess.ReadWrite))
             {
                 MemoryStream ms = new MemoryStream();
                 fileStream.CopyTo(ms);
@@ -80,13 +78,13 @@ namespace GALREVAN.OrderService.Business
                 throw new ArgumentException(nameof(ExceptionMessageType.TransactionControlPeriodNotFound));
             }
 
-            string filePath1 = TransactionControlHelper.GetTransactionControlPeriodFilePath(
+            string filePath = TransactionControlHelper.GetTransactionControlPeriodFilePath(
                 _environment.WebRootPath,
                 ITransactionControlImportExport.ImportFolderName,
                 transactionControlPeriodEntity,
                 "txt");
 
-            using (FileStream fileStream = new FileStream(filePath1, FileMode.Open, FileAccess.Read))
+            using (FileStream fileStream = new FileStream(filePath, FileMode.Open, FileAccess.Read))
             {
                 MemoryStream ms = new MemoryStream();
                 fileStream.CopyTo(ms);
@@ -98,8 +96,7 @@ namespace GALREVAN.OrderService.Business
 
         public virtual async Task ImportExcel(Guid applicationId, Guid periodId, IFormFile file, string typeTransactionControl, RequestUser actor)
         {
-            HandleImportExcelModel result = await this.HandleImportExcel(applicationId, periodId, file, typeTransactionControl, actor);
-            HandleImportExcelModel handleImportExcelRes = result;
+            HandleImportExcelModel handleImportExcelRes = await this.HandleImportExcel(applicationId, periodId, file, typeTransactionControl, actor);
             BackgroundJob.Enqueue(
                 () => HandleValidateExcel(
                     applicationId,
@@ -111,8 +108,7 @@ namespace GALREVAN.OrderService.Business
 
         public virtual async Task ImportExcel(Guid applicationId, Guid periodId, IFormFile file, RequestUser actor)
         {
-            HandleImportExcelModel result = await this.HandleImportExcel(applicationId, periodId, file, string.Empty, actor);
-            HandleImportExcelModel handleImportExcelRes = result;
+            HandleImportExcelModel handleImportExcelRes = await this.HandleImportExcel(applicationId, periodId, file, string.Empty, actor);
             BackgroundJob.Enqueue(
                 () => HandleValidateExcel(
                     applicationId,
@@ -159,15 +155,15 @@ namespace GALREVAN.OrderService.Business
                 throw new ArgumentException(nameof(ExceptionMessageType.TransactionControlPeriodNotFound));
             }
 
-            string filePath1 = TransactionControlHelper.GetTransactionControlPeriodFilePath(
+            string filePath = TransactionControlHelper.GetTransactionControlPeriodFilePath(
                 _environment.WebRootPath,
                 ITransactionControlImportExport.ImportFolderName,
                 transactionControlPeriodEntity,
                 "txt");
 
-            if (!string.IsNullOrEmpty(filePath1))
+            if (!string.IsNullOrEmpty(filePath))
             {
-                string fileContent = System.IO.File.ReadAllText(filePath1);
+                string fileContent = System.IO.File.ReadAllText(filePath);
                 MemoryStream ms = new MemoryStream();
                 string webRootPath = this._environment.WebRootPath;
                 string fullPath = Path.Combine(webRootPath, ITransactionControlImportExport.TemplateFolderName, this.templateExportFileName + '.' + this._excelFormat);
@@ -331,7 +327,7 @@ namespace GALREVAN.OrderService.Business
         {
             List<PaymentTransactionControlResponseModel> paymentTransactionControlResponseModel = new List<PaymentTransactionControlResponseModel>();
 
-            var filePath1 = Path.Combine(
+            var filePath = Path.Combine(
                 this._environment.WebRootPath,
                 ITransactionControlImportExport.ImportFolderName,
                 $"{periodId}.txt");
@@ -368,7 +364,7 @@ namespace GALREVAN.OrderService.Business
                 }
             }
 
-            TransactionControlHelper.WriteTransactionControlResultToFileTxt(filePath1, JsonConvert.SerializeObject(paymentTransactionControlResponseModel));
+            TransactionControlHelper.WriteTransactionControlResultToFileTxt(filePath, JsonConvert.SerializeObject(paymentTransactionControlResponseModel));
         }
 
         protected virtual async Task<List<OrderFormPaymentTransactionControlEntity>> HandleValidateCellExcel(
@@ -666,7 +662,7 @@ namespace GALREVAN.OrderService.Business
                 excelEngine.Excel.DefaultVersion = this._excelVersion;
                 workbook = excelEngine.Excel.Workbooks.Open(fileStream);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 excelEngine.Dispose();
                 throw;
@@ -824,9 +820,7 @@ namespace GALREVAN.OrderService.Business
                 IWorksheet fileContentSheet = fileContentWorkbook.Worksheets[0];
 
                 // Get list header value template
-                List<string> listHeaderTemplateColumns = new List<string>();
-
-                listHeaderTemplateColumns = this.GetListHeaderRow(templateFileFullPath, typeTransactionControl);
+                List<string> listHeaderTemplateColumns = this.GetListHeaderRow(templateFileFullPath, typeTransactionControl);
 
                 int columnCount = listHeaderTemplateColumns.Count;
                 isValidFile = this.ValidateHeaderCell(fileContentSheet, columnCount, listHeaderTemplateColumns, typeTransactionControl);
@@ -834,7 +828,7 @@ namespace GALREVAN.OrderService.Business
                 fileContentWorkbook.Close();
                 excelEngine.Dispose();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 excelEngine.Dispose();
                 isValidFile = false;
