@@ -27,7 +27,7 @@ namespace GALREVAN.OrderService.Business
             _environment = environment;
         }
 
-        public virtual async Task<System.IO.MemoryStream> ExportExcelPaymentsTransactionControlAsync(Guid applicationId, OrderPaymentQueryModel queryModel)
+        public virtual async Task<MemoryStream> ExportExcelPaymentsTransactionControlAsync(Guid applicationId, OrderPaymentQueryModel queryModel)
         {
             var paymentResult = await _orderService.GetAllPaymentsAsync(applicationId, queryModel);
             var paymentTransactionControlResponseModel = new List<PaymentTransactionControlResponseModel>();
@@ -62,20 +62,20 @@ namespace GALREVAN.OrderService.Business
                 IWorksheet worksheet = workbook.Worksheets[0];
 
                 //Apply styles for cells
-                IStyle ProductTableHeaderStyle = CreateStyleTableRow(workbook);
-                IStyle FontTimesNewRoman = CreateStyleFontTimesNewRoman(workbook);
+                IStyle tableRowStyle = CreateStyleTableRow(workbook);
+                CreateStyleFontTimesNewRoman(workbook);
 
                 // The date range is appended to whatever text the template already has in A1. If
                 // only one bound is set, only that phrase is added. Dates are converted with
                 // ToLocalTime, so the text follows the server's time zone.
-                var fmDateRange = worksheet.Range["A1"];
+                var headingRange = worksheet.Range["A1"];
                 if (queryModel.FromDate.HasValue)
                 {
-                    fmDateRange.Text = fmDateRange.Text + " Từ ngày " + queryModel.FromDate.Value.ToLocalTime().ToString("dd/MM/yyyy");
+                    headingRange.Text = headingRange.Text + " Từ ngày " + queryModel.FromDate.Value.ToLocalTime().ToString("dd/MM/yyyy");
                 }
                 if (queryModel.ToDate.HasValue)
                 {
-                    fmDateRange.Text = fmDateRange.Text + " Đến ngày " + queryModel.ToDate.Value.ToLocalTime().ToString("dd/MM/yyyy");
+                    headingRange.Text = headingRange.Text + " Đến ngày " + queryModel.ToDate.Value.ToLocalTime().ToString("dd/MM/yyyy");
                 }
                 // With no payments, only the heading is changed and the template body is saved as
                 // it is.
@@ -83,7 +83,7 @@ namespace GALREVAN.OrderService.Business
                 {
                     for (int i = 0; i < paymentTransactionControlResponseModel.Count; i++)
                     {
-                        var payments = paymentTransactionControlResponseModel[i];
+                        var payment = paymentTransactionControlResponseModel[i];
                         // Each payment takes two sheet rows: its own details on the first and the
                         // reconciliation record on the second. The row used is i + curentRow,
                         // which works out to 2i + 3. For i = 0 that gives rows 3 and 4, for i = 1
@@ -94,9 +94,9 @@ namespace GALREVAN.OrderService.Business
                         // Column A holds the transaction id once per pair and is merged across
                         // both rows. The value is written to the top cell before the merge,
                         // because a merged range shows only its top-left value.
-                        worksheet.Range[$"A{i + curentRow}"].Text = payments?.TransactionId;
+                        worksheet.Range[$"A{i + curentRow}"].Text = payment?.TransactionId;
                         worksheet.Range[$"A{i + curentRow}:A{i + curentRow2}"].Merge();
-                        worksheet.Range[$"A{i + curentRow}:A{i + curentRow2}"].CellStyle = ProductTableHeaderStyle;
+                        worksheet.Range[$"A{i + curentRow}:A{i + curentRow2}"].CellStyle = tableRowStyle;
                         // After a cell is given the shared style, its alignment and font colour
                         // are changed on that cell's own CellStyle, so each cell can differ from
                         // the shared style.
@@ -104,34 +104,34 @@ namespace GALREVAN.OrderService.Business
 
                         //Thông tin giao dịch
                         worksheet.Range[$"B{i + curentRow}"].Text = "Thông tin thanh toán";
-                        worksheet.Range[$"B{i + curentRow}"].CellStyle = ProductTableHeaderStyle;
+                        worksheet.Range[$"B{i + curentRow}"].CellStyle = tableRowStyle;
                         worksheet.Range[$"B{i + curentRow}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignLeft;
 
-                        worksheet.Range[$"C{i + curentRow}"].Text = payments?.TransactionId;
-                        worksheet.Range[$"C{i + curentRow}"].CellStyle = ProductTableHeaderStyle;
+                        worksheet.Range[$"C{i + curentRow}"].Text = payment?.TransactionId;
+                        worksheet.Range[$"C{i + curentRow}"].CellStyle = tableRowStyle;
                         worksheet.Range[$"C{i + curentRow}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignLeft;
                         //so sanh khac nhau
-                        worksheet.Range[$"C{i + curentRow}"].CellStyle.Font.Color = (payments != null && payments.AutoCheckMatchResult?.TransactionIdMatch == true) ? ExcelKnownColors.Green : ExcelKnownColors.Red;
+                        worksheet.Range[$"C{i + curentRow}"].CellStyle.Font.Color = (payment != null && payment.AutoCheckMatchResult?.TransactionIdMatch == true) ? ExcelKnownColors.Green : ExcelKnownColors.Red;
 
-                        worksheet.Range[$"D{i + curentRow}"].Text = payments?.OrderNumber;
-                        worksheet.Range[$"D{i + curentRow}"].CellStyle = ProductTableHeaderStyle;
+                        worksheet.Range[$"D{i + curentRow}"].Text = payment?.OrderNumber;
+                        worksheet.Range[$"D{i + curentRow}"].CellStyle = tableRowStyle;
                         worksheet.Range[$"D{i + curentRow}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignLeft;
                         //so sanh khac nhau
-                        worksheet.Range[$"D{i + curentRow}"].CellStyle.Font.Color = (payments != null && payments.AutoCheckMatchResult?.OrderNumberMatch == true) ? ExcelKnownColors.Green : ExcelKnownColors.Red;
+                        worksheet.Range[$"D{i + curentRow}"].CellStyle.Font.Color = (payment != null && payment.AutoCheckMatchResult?.OrderNumberMatch == true) ? ExcelKnownColors.Green : ExcelKnownColors.Red;
 
-                        worksheet.Range[$"E{i + curentRow}"].Text = payments?.CustomerName;
-                        worksheet.Range[$"E{i + curentRow}"].CellStyle = ProductTableHeaderStyle;
+                        worksheet.Range[$"E{i + curentRow}"].Text = payment?.CustomerName;
+                        worksheet.Range[$"E{i + curentRow}"].CellStyle = tableRowStyle;
                         worksheet.Range[$"E{i + curentRow}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignLeft;
                         //so sanh khac nhau
-                        worksheet.Range[$"E{i + curentRow}"].CellStyle.Font.Color = (payments != null && payments.AutoCheckMatchResult?.CustomerNameMatch == true) ? ExcelKnownColors.Green : ExcelKnownColors.Red;
+                        worksheet.Range[$"E{i + curentRow}"].CellStyle.Font.Color = (payment != null && payment.AutoCheckMatchResult?.CustomerNameMatch == true) ? ExcelKnownColors.Green : ExcelKnownColors.Red;
 
-                        worksheet.Range[$"F{i + curentRow}"].Text = payments?.Description;
-                        worksheet.Range[$"F{i + curentRow}"].CellStyle = ProductTableHeaderStyle;
+                        worksheet.Range[$"F{i + curentRow}"].Text = payment?.Description;
+                        worksheet.Range[$"F{i + curentRow}"].CellStyle = tableRowStyle;
                         worksheet.Range[$"F{i + curentRow}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignLeft;
                         //so sanh khac nhau
-                        worksheet.Range[$"F{i + curentRow}"].CellStyle.Font.Color = (payments != null && payments.AutoCheckMatchResult?.DescriptionMatch == true) ? ExcelKnownColors.Green : ExcelKnownColors.Red;
+                        worksheet.Range[$"F{i + curentRow}"].CellStyle.Font.Color = (payment != null && payment.AutoCheckMatchResult?.DescriptionMatch == true) ? ExcelKnownColors.Green : ExcelKnownColors.Red;
 
-                        worksheet.Range[$"G{i + curentRow}"].Number = (double)(payments?.Amount).Value;
+                        worksheet.Range[$"G{i + curentRow}"].Number = (double)payment.Amount.Value;
                         worksheet.Range[$"G{i + curentRow}"].NumberFormat = "#,##0";
                         // The bottom border goes on the second row's amount cell, not this one.
                         // Together with the top border set on the same cell further down, it draws
@@ -139,82 +139,82 @@ namespace GALREVAN.OrderService.Business
                         worksheet.Range[$"G{i + curentRow2}"].CellStyle.Borders[ExcelBordersIndex.EdgeBottom].LineStyle = ExcelLineStyle.Thin;
                         worksheet.Range[$"G{i + curentRow}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignRight;
                         //so sanh khac nhau
-                        worksheet.Range[$"G{i + curentRow}"].CellStyle.Font.Color = (payments != null && payments.AutoCheckMatchResult?.AmountMatch == true) ? ExcelKnownColors.Green : ExcelKnownColors.Red;
+                        worksheet.Range[$"G{i + curentRow}"].CellStyle.Font.Color = (payment != null && payment.AutoCheckMatchResult?.AmountMatch == true) ? ExcelKnownColors.Green : ExcelKnownColors.Red;
 
                         // The time is written as text, not as a date value, so the sheet cannot
                         // sort or filter this column by date.
-                        worksheet.Range[$"H{i + curentRow}"].Text = payments?.SubmittedTime == null ? string.Empty : payments?.SubmittedTime.Value.ToLocalTime().ToString("HH:mm, dd/MM/yyyy");
-                        worksheet.Range[$"H{i + curentRow}"].CellStyle = ProductTableHeaderStyle;
+                        worksheet.Range[$"H{i + curentRow}"].Text = payment?.SubmittedTime == null ? string.Empty : payment?.SubmittedTime.Value.ToLocalTime().ToString("HH:mm, dd/MM/yyyy");
+                        worksheet.Range[$"H{i + curentRow}"].CellStyle = tableRowStyle;
                         worksheet.Range[$"H{i + curentRow}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignCenter;
                         //so sanh khac nhau
-                        worksheet.Range[$"H{i + curentRow}"].CellStyle.Font.Color = (payments != null && payments.AutoCheckMatchResult?.SubmittedTimeMatch == true) ? ExcelKnownColors.Green : ExcelKnownColors.Red;
+                        worksheet.Range[$"H{i + curentRow}"].CellStyle.Font.Color = (payment != null && payment.AutoCheckMatchResult?.SubmittedTimeMatch == true) ? ExcelKnownColors.Green : ExcelKnownColors.Red;
 
-                        worksheet.Range[$"I{i + curentRow}"].Text = TranslatePaymentStatusToVietnamese(payments.StatusEnumObj.Value);
-                        worksheet.Range[$"I{i + curentRow}"].CellStyle = ProductTableHeaderStyle;
+                        worksheet.Range[$"I{i + curentRow}"].Text = TranslatePaymentStatusToVietnamese(payment.StatusEnumObj.Value);
+                        worksheet.Range[$"I{i + curentRow}"].CellStyle = tableRowStyle;
                         worksheet.Range[$"I{i + curentRow}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignCenter;
                         //so sanh khac nhau
-                        worksheet.Range[$"I{i + curentRow}"].CellStyle.Font.Color = (payments != null && payments.AutoCheckMatchResult?.StatusEnumObjMatch == true) ? ExcelKnownColors.Green : ExcelKnownColors.Red;
+                        worksheet.Range[$"I{i + curentRow}"].CellStyle.Font.Color = (payment != null && payment.AutoCheckMatchResult?.StatusEnumObjMatch == true) ? ExcelKnownColors.Green : ExcelKnownColors.Red;
 
                         //Thông tin đối soát
                         worksheet.Range[$"B{i + curentRow2}"].Text = "Thông tin đối soát";
-                        worksheet.Range[$"B{i + curentRow2}"].CellStyle = ProductTableHeaderStyle;
+                        worksheet.Range[$"B{i + curentRow2}"].CellStyle = tableRowStyle;
                         worksheet.Range[$"B{i + curentRow2}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignLeft;
 
                         // When no reconciliation record was found, these null-conditional reads
                         // leave the reconciliation cells empty. Their colour still comes from
                         // AutoCheckMatchResult.
-                        worksheet.Range[$"C{i + curentRow2}"].Text = payments?.TransactionControl?.TransactionId;
-                        worksheet.Range[$"C{i + curentRow2}"].CellStyle = ProductTableHeaderStyle;
+                        worksheet.Range[$"C{i + curentRow2}"].Text = payment?.TransactionControl?.TransactionId;
+                        worksheet.Range[$"C{i + curentRow2}"].CellStyle = tableRowStyle;
                         worksheet.Range[$"C{i + curentRow2}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignLeft;
                         //so sanh khac nhau
-                        worksheet.Range[$"C{i + curentRow2}"].CellStyle.Font.Color = (payments != null && payments.AutoCheckMatchResult?.TransactionIdMatch == true) ? ExcelKnownColors.Green : ExcelKnownColors.Red;
+                        worksheet.Range[$"C{i + curentRow2}"].CellStyle.Font.Color = (payment != null && payment.AutoCheckMatchResult?.TransactionIdMatch == true) ? ExcelKnownColors.Green : ExcelKnownColors.Red;
 
-                        worksheet.Range[$"D{i + curentRow2}"].Text = payments?.TransactionControl?.OrderNumber;
-                        worksheet.Range[$"D{i + curentRow2}"].CellStyle = ProductTableHeaderStyle;
+                        worksheet.Range[$"D{i + curentRow2}"].Text = payment?.TransactionControl?.OrderNumber;
+                        worksheet.Range[$"D{i + curentRow2}"].CellStyle = tableRowStyle;
                         worksheet.Range[$"D{i + curentRow2}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignLeft;
                         //so sanh khac nhau
-                        worksheet.Range[$"D{i + curentRow2}"].CellStyle.Font.Color = (payments != null && payments.AutoCheckMatchResult?.OrderNumberMatch == true) ? ExcelKnownColors.Green : ExcelKnownColors.Red;
+                        worksheet.Range[$"D{i + curentRow2}"].CellStyle.Font.Color = (payment != null && payment.AutoCheckMatchResult?.OrderNumberMatch == true) ? ExcelKnownColors.Green : ExcelKnownColors.Red;
 
-                        worksheet.Range[$"E{i + curentRow2}"].Text = payments?.TransactionControl?.CustomerName;
-                        worksheet.Range[$"E{i + curentRow2}"].CellStyle = ProductTableHeaderStyle;
+                        worksheet.Range[$"E{i + curentRow2}"].Text = payment?.TransactionControl?.CustomerName;
+                        worksheet.Range[$"E{i + curentRow2}"].CellStyle = tableRowStyle;
                         worksheet.Range[$"E{i + curentRow2}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignLeft;
                         //so sanh khac nhau
-                        worksheet.Range[$"E{i + curentRow2}"].CellStyle.Font.Color = (payments != null && payments.AutoCheckMatchResult?.CustomerNameMatch == true) ? ExcelKnownColors.Green : ExcelKnownColors.Red;
+                        worksheet.Range[$"E{i + curentRow2}"].CellStyle.Font.Color = (payment != null && payment.AutoCheckMatchResult?.CustomerNameMatch == true) ? ExcelKnownColors.Green : ExcelKnownColors.Red;
 
-                        worksheet.Range[$"F{i + curentRow2}"].Text = payments?.TransactionControl?.Description;
-                        worksheet.Range[$"F{i + curentRow2}"].CellStyle = ProductTableHeaderStyle;
+                        worksheet.Range[$"F{i + curentRow2}"].Text = payment?.TransactionControl?.Description;
+                        worksheet.Range[$"F{i + curentRow2}"].CellStyle = tableRowStyle;
                         worksheet.Range[$"F{i + curentRow2}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignLeft;
                         //so sanh khac nhau
-                        worksheet.Range[$"F{i + curentRow2}"].CellStyle.Font.Color = (payments != null && payments.AutoCheckMatchResult?.DescriptionMatch == true) ? ExcelKnownColors.Green : ExcelKnownColors.Red;
+                        worksheet.Range[$"F{i + curentRow2}"].CellStyle.Font.Color = (payment != null && payment.AutoCheckMatchResult?.DescriptionMatch == true) ? ExcelKnownColors.Green : ExcelKnownColors.Red;
 
                         // A missing reconciliation record is written as 0 rather than left blank,
                         // so the amount column stays numeric.
-                        worksheet.Range[$"G{i + curentRow2}"].Number = (double)(payments.TransactionControl?.Amount ?? 0);
+                        worksheet.Range[$"G{i + curentRow2}"].Number = (double)(payment.TransactionControl?.Amount ?? 0);
                         worksheet.Range[$"G{i + curentRow2}"].NumberFormat = "#,##0";
                         worksheet.Range[$"G{i + curentRow2}"].CellStyle.Borders[ExcelBordersIndex.EdgeTop].LineStyle = ExcelLineStyle.Thin;
                         worksheet.Range[$"G{i + curentRow2}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignRight;
                         //so sanh khac nhau
-                        worksheet.Range[$"G{i + curentRow2}"].CellStyle.Font.Color = (payments != null && payments.AutoCheckMatchResult?.AmountMatch == true) ? ExcelKnownColors.Green : ExcelKnownColors.Red;
+                        worksheet.Range[$"G{i + curentRow2}"].CellStyle.Font.Color = (payment != null && payment.AutoCheckMatchResult?.AmountMatch == true) ? ExcelKnownColors.Green : ExcelKnownColors.Red;
 
-                        worksheet.Range[$"H{i + curentRow2}"].Text = payments?.TransactionControl?.SubmittedTime == null ? string.Empty : payments?.TransactionControl?.SubmittedTime.Value.ToLocalTime().ToString("HH:mm, dd/MM/yyyy");
-                        worksheet.Range[$"H{i + curentRow2}"].CellStyle = ProductTableHeaderStyle;
+                        worksheet.Range[$"H{i + curentRow2}"].Text = payment?.TransactionControl?.SubmittedTime == null ? string.Empty : payment?.TransactionControl?.SubmittedTime.Value.ToLocalTime().ToString("HH:mm, dd/MM/yyyy");
+                        worksheet.Range[$"H{i + curentRow2}"].CellStyle = tableRowStyle;
                         worksheet.Range[$"H{i + curentRow2}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignCenter;
                         //so sanh khac nhau
-                        worksheet.Range[$"H{i + curentRow2}"].CellStyle.Font.Color = (payments != null && payments.AutoCheckMatchResult?.SubmittedTimeMatch == true) ? ExcelKnownColors.Green : ExcelKnownColors.Red;
+                        worksheet.Range[$"H{i + curentRow2}"].CellStyle.Font.Color = (payment != null && payment.AutoCheckMatchResult?.SubmittedTimeMatch == true) ? ExcelKnownColors.Green : ExcelKnownColors.Red;
 
-                        worksheet.Range[$"I{i + curentRow2}"].Text = payments.TransactionControl == null ? null : TranslatePaymentStatusToVietnamese(payments.TransactionControl.StatusEnumObj);
-                        worksheet.Range[$"I{i + curentRow2}"].CellStyle = ProductTableHeaderStyle;
+                        worksheet.Range[$"I{i + curentRow2}"].Text = payment.TransactionControl == null ? null : TranslatePaymentStatusToVietnamese(payment.TransactionControl.StatusEnumObj);
+                        worksheet.Range[$"I{i + curentRow2}"].CellStyle = tableRowStyle;
                         worksheet.Range[$"I{i + curentRow2}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignCenter;
                         //so sanh khac nhau
-                        worksheet.Range[$"I{i + curentRow2}"].CellStyle.Font.Color = (payments != null && payments.AutoCheckMatchResult?.StatusEnumObjMatch == true) ? ExcelKnownColors.Green : ExcelKnownColors.Red;
+                        worksheet.Range[$"I{i + curentRow2}"].CellStyle.Font.Color = (payment != null && payment.AutoCheckMatchResult?.StatusEnumObjMatch == true) ? ExcelKnownColors.Green : ExcelKnownColors.Red;
                         worksheet.Range[$"J{i + curentRow}:J{i + curentRow2}"].Merge();
                         // The overall verdict is taken from AutoCheckMatchAll alone and is not
                         // recomputed from the per-field flags above. It is written to the merged J
                         // range so it spans both rows of the pair.
-                        worksheet.Range[$"J{i + curentRow}:J{i + curentRow2}"].Text = payments?.AutoCheckMatchAll == true ? "Khớp thanh toán" : "Lệch thanh toán";
-                        worksheet.Range[$"J{i + curentRow}:J{i + curentRow2}"].CellStyle = ProductTableHeaderStyle;
+                        worksheet.Range[$"J{i + curentRow}:J{i + curentRow2}"].Text = payment?.AutoCheckMatchAll == true ? "Khớp thanh toán" : "Lệch thanh toán";
+                        worksheet.Range[$"J{i + curentRow}:J{i + curentRow2}"].CellStyle = tableRowStyle;
                         worksheet.Range[$"J{i + curentRow}:J{i + curentRow2}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignCenter;
-                        worksheet.Range[$"J{i + curentRow}:J{i + curentRow2}"].CellStyle.Font.Color = payments?.AutoCheckMatchAll == true ? ExcelKnownColors.Green : ExcelKnownColors.Red;
+                        worksheet.Range[$"J{i + curentRow}:J{i + curentRow2}"].CellStyle.Font.Color = payment?.AutoCheckMatchAll == true ? ExcelKnownColors.Green : ExcelKnownColors.Red;
                     }
                 }
             }
