@@ -96,7 +96,7 @@ namespace GALREVAN.OrderService.Business.Payment.Export
                         // it; the format shows 1234567 as 1,234,567 with no decimals.
                         worksheet.Range[$"E{i + rowIndex}"].Number = (double)payment.Amount;
                         worksheet.Range[$"E{i + rowIndex}"].NumberFormat = "#,##0";
-                        (worksheet.Range[$"E{i + rowIndex}"].CellStyle.Borders[ExcelBordersIndex.EdgeBottom]).LineStyle = ExcelLineStyle.Thin;
+                        worksheet.Range[$"E{i + rowIndex}"].CellStyle.Borders[ExcelBordersIndex.EdgeBottom].LineStyle = ExcelLineStyle.Thin;
                         worksheet.Range[$"E{i + rowIndex}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignRight;
 
                         // Times are converted to the server's local time zone before formatting,
