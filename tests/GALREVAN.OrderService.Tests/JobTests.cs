@@ -50,31 +50,31 @@ namespace GALREVAN.OrderService.Tests
         }
 
         [Fact]
-        public async Task J1_ExportPayments_WritesThePaymentsOfTheRange()
+        public async Task ExportPayments_WritesThePaymentsOfTheRange()
         {
-            await app.AddPaymentAsync(applicationId, "FT-J1-1", 1500000, TestData.PaidTime, orderNumber: "DH001");
-            await app.AddPaymentAsync(applicationId, "FT-J1-2", 200000, TestData.PaidTime.AddHours(1), PaymentStatusEnum.ReConciled);
-            await app.AddPaymentAsync(applicationId, "FT-J1-OUT", 300000, TestData.PaidTime.AddMonths(1));
+            await app.AddPaymentAsync(applicationId, "FT-PAY-1", 1500000, TestData.PaidTime, orderNumber: "DH001");
+            await app.AddPaymentAsync(applicationId, "FT-PAY-2", 200000, TestData.PaidTime.AddHours(1), PaymentStatusEnum.ReConciled);
+            await app.AddPaymentAsync(applicationId, "FT-PAY-OUT", 300000, TestData.PaidTime.AddMonths(1));
 
             using XLWorkbook workbook = await client.GetWorkbookAsync($"{Api}/payments/export?fromDate=2026-03-01&toDate=2026-03-31");
 
             IXLWorksheet sheet = workbook.Worksheet(1);
             Assert.EndsWith($" Từ ngày {new DateTime(2026, 3, 1).ToLocalTime():dd/MM/yyyy} Đến ngày {new DateTime(2026, 3, 31).ToLocalTime():dd/MM/yyyy}", sheet.Cell("A1").GetString());
-            Assert.Equal(new[] { "FT-J1-1", "DH001", "Đã thanh toán" }, new[] { sheet.Cell("A3").GetString(), sheet.Cell("B3").GetString(), sheet.Cell("G3").GetString() });
+            Assert.Equal(new[] { "FT-PAY-1", "DH001", "Đã thanh toán" }, new[] { sheet.Cell("A3").GetString(), sheet.Cell("B3").GetString(), sheet.Cell("G3").GetString() });
             Assert.Equal(1500000, sheet.Cell("E3").GetDouble());
-            Assert.Equal(new[] { "FT-J1-2", "Giao dịch đã đối soát" }, new[] { sheet.Cell("A4").GetString(), sheet.Cell("G4").GetString() });
+            Assert.Equal(new[] { "FT-PAY-2", "Giao dịch đã đối soát" }, new[] { sheet.Cell("A4").GetString(), sheet.Cell("G4").GetString() });
             Assert.True(sheet.Cell("A5").IsEmpty());
             await AssertConcurrentDownloadsSucceedAsync($"{Api}/payments/export?fromDate=2026-03-01&toDate=2026-03-31");
         }
 
         [Fact]
-        public async Task J2_ExportWithRecords_GreenForAMatch_EmptyRecordCellsForAPaymentWithoutRecord()
+        public async Task ExportWithRecords_GreenForAMatch_EmptyRecordCellsForAPaymentWithoutRecord()
         {
-            await app.AddPaymentAsync(applicationId, "FT-J2-1", 150000, TestData.PaidTime);
-            await app.AddPaymentAsync(applicationId, "FT-J2-2", 90000, TestData.PaidTime.AddHours(1));
+            await app.AddPaymentAsync(applicationId, "FT-CTL-1", 150000, TestData.PaidTime);
+            await app.AddPaymentAsync(applicationId, "FT-CTL-2", 90000, TestData.PaidTime.AddHours(1));
             OrderFormPaymentTransactionControlEntity record = new OrderFormPaymentTransactionControlEntity
             {
-                TransactionId = "FT-J2-1",
+                TransactionId = "FT-CTL-1",
                 PeriodId = Guid.NewGuid(),
                 Description = "Thanh toan don hang",
                 Amount = 150000,
@@ -87,15 +87,15 @@ namespace GALREVAN.OrderService.Tests
             using XLWorkbook workbook = await client.GetWorkbookAsync($"{Api}/payments/transaction-control/export?fromDate=2026-03-01&toDate=2026-03-31");
 
             IXLWorksheet sheet = workbook.Worksheet(1);
-            Assert.Equal(new[] { "FT-J2-1", "Khớp thanh toán", "Đã thanh toán" }, new[] { sheet.Cell("C4").GetString(), sheet.Cell("J3").GetString(), sheet.Cell("I4").GetString() });
+            Assert.Equal(new[] { "FT-CTL-1", "Khớp thanh toán", "Đã thanh toán" }, new[] { sheet.Cell("C4").GetString(), sheet.Cell("J3").GetString(), sheet.Cell("I4").GetString() });
             Assert.Equal(Green, FontColor(sheet, "C4"));
-            Assert.Equal(new[] { "FT-J2-2", "", "", "Lệch thanh toán" }, new[] { sheet.Cell("C5").GetString(), sheet.Cell("C6").GetString(), sheet.Cell("I6").GetString(), sheet.Cell("J5").GetString() });
+            Assert.Equal(new[] { "FT-CTL-2", "", "", "Lệch thanh toán" }, new[] { sheet.Cell("C5").GetString(), sheet.Cell("C6").GetString(), sheet.Cell("I6").GetString(), sheet.Cell("J5").GetString() });
             Assert.Equal(Red, FontColor(sheet, "C5"));
             await AssertConcurrentDownloadsSucceedAsync($"{Api}/payments/transaction-control/export?fromDate=2026-03-01&toDate=2026-03-31");
         }
 
         [Fact]
-        public async Task J3_Template_HoldsTheImportHeader()
+        public async Task Template_HoldsTheImportHeader()
         {
             using XLWorkbook workbook = await client.GetWorkbookAsync($"{Api}/transaction-control/template");
 
@@ -104,15 +104,15 @@ namespace GALREVAN.OrderService.Tests
         }
 
         [Fact]
-        public async Task J4J6_ValidImport_SavesTheRecordsAndWritesTheResult()
+        public async Task ValidImport_SavesTheRecordsAndWritesTheResult()
         {
-            await app.AddPaymentAsync(applicationId, "FT-J4-1", 150000, TestData.PaidTime, orderNumber: "DH004");
+            await app.AddPaymentAsync(applicationId, "FT-IMP-1", 150000, TestData.PaidTime, orderNumber: "DH004");
             Guid periodId = await app.AddPeriodAsync(applicationId);
 
             await app.ImportAndWaitAsync(client, applicationId, periodId, TestData.ImportFile(
                 TestData.ImportHeader,
-                new object[] { "FT-J4-1", 150000, "05/03/2026 10:00:30", "Thanh toan don hang", "Thành công" },
-                new object[] { "FT-J4-2", 50000, "06/03/2026 09:00:00", "Chuyen khoan", "Thất bại" }));
+                new object[] { "FT-IMP-1", 150000, "05/03/2026 10:00:30", "Thanh toan don hang", "Thành công" },
+                new object[] { "FT-IMP-2", 50000, "06/03/2026 09:00:00", "Chuyen khoan", "Thất bại" }));
 
             Assert.False(await IsErrorUploadFileAsync(periodId));
             Assert.Equal(2, await CountRecordsAsync(periodId));
@@ -120,22 +120,22 @@ namespace GALREVAN.OrderService.Tests
             Assert.Equal(2, result.Count);
             Assert.True(result[0].AutoCheckMatchAll);
             Assert.Equal("DH004", result[0].OrderNumber);
-            Assert.Equal(("FT-J4-2", PaymentStatusEnum.PaymentFailed), (result[1].TransactionControl.TransactionId, result[1].TransactionControl.StatusEnumObj));
+            Assert.Equal(("FT-IMP-2", PaymentStatusEnum.PaymentFailed), (result[1].TransactionControl.TransactionId, result[1].TransactionControl.StatusEnumObj));
             Assert.False(result[1].AutoCheckMatchResult.TransactionIdMatch);
         }
 
         [Fact]
-        public async Task J5_InvalidRows_FlagThePeriod_SaveNothing_AndReportEachErrorInColumnG()
+        public async Task InvalidRows_FlagThePeriod_SaveNothing_AndReportEachErrorInColumnG()
         {
             Guid periodId = await app.AddPeriodAsync(applicationId);
 
             await app.ImportAndWaitAsync(client, applicationId, periodId, TestData.ImportFile(
                 TestData.ImportHeader,
-                new object[] { "FT-J5-1", null, "05/03/2026 10:00:00", "Thanh toan", "Thành công" },
-                new object[] { "FT-J5-2", "abc", "05/03/2026 10:00:00", "Thanh toan", "Thành công" },
-                new object[] { "FT-J5-3", 1000, "2026-03-05 10:00", "Thanh toan", "Thành công" },
-                new object[] { "FT-J5-4", 1000, "05/03/2026 10:00:00", null, "Thành công" },
-                new object[] { "FT-J5-5", 1000, "05/03/2026 10:00:00", "Thanh toan", "Thành công" }));
+                new object[] { "FT-ROW-1", null, "05/03/2026 10:00:00", "Thanh toan", "Thành công" },
+                new object[] { "FT-ROW-2", "abc", "05/03/2026 10:00:00", "Thanh toan", "Thành công" },
+                new object[] { "FT-ROW-3", 1000, "2026-03-05 10:00", "Thanh toan", "Thành công" },
+                new object[] { "FT-ROW-4", 1000, "05/03/2026 10:00:00", null, "Thành công" },
+                new object[] { "FT-ROW-5", 1000, "05/03/2026 10:00:00", "Thanh toan", "Thành công" }));
 
             Assert.True(await IsErrorUploadFileAsync(periodId));
             Assert.Equal(0, await CountRecordsAsync(periodId));
@@ -149,45 +149,45 @@ namespace GALREVAN.OrderService.Tests
         }
 
         [Fact]
-        public async Task J7_ExportPeriod_WritesAPairOfRowsPerRecord_AlsoForARecordWithoutPayment()
+        public async Task ExportPeriod_WritesAPairOfRowsPerRecord_AlsoForARecordWithoutPayment()
         {
-            await app.AddPaymentAsync(applicationId, "FT-J7-1", 150000, TestData.PaidTime);
+            await app.AddPaymentAsync(applicationId, "FT-PER-1", 150000, TestData.PaidTime);
             Guid periodId = await app.AddPeriodAsync(applicationId);
             await app.ImportAndWaitAsync(client, applicationId, periodId, TestData.ImportFile(
                 TestData.ImportHeader,
-                new object[] { "FT-J7-1", 150000, "05/03/2026 10:00:00", "Thanh toan don hang", "Thành công" },
-                new object[] { "FT-J7-2", 70000, "07/03/2026 08:00:00", "Chuyen khoan", "Thành công" }));
+                new object[] { "FT-PER-1", 150000, "05/03/2026 10:00:00", "Thanh toan don hang", "Thành công" },
+                new object[] { "FT-PER-2", 70000, "07/03/2026 08:00:00", "Chuyen khoan", "Thành công" }));
 
             using XLWorkbook workbook = await client.GetWorkbookAsync($"{Period(periodId)}/export");
 
             IXLWorksheet sheet = workbook.Worksheet(1);
             Assert.EndsWith(" Kỳ 03/2026", sheet.Cell("A1").GetString());
-            Assert.Equal(new[] { "FT-J7-1", "Khớp thanh toán" }, new[] { sheet.Cell("A3").GetString(), sheet.Cell("J3").GetString() });
-            Assert.Equal(new[] { "", "", "FT-J7-2", "Đã thanh toán", "Lệch thanh toán" }, new[] { "C5", "I5", "C6", "I6", "J5" }.Select(c => sheet.Cell(c).GetString()));
+            Assert.Equal(new[] { "FT-PER-1", "Khớp thanh toán" }, new[] { sheet.Cell("A3").GetString(), sheet.Cell("J3").GetString() });
+            Assert.Equal(new[] { "", "", "FT-PER-2", "Đã thanh toán", "Lệch thanh toán" }, new[] { "C5", "I5", "C6", "I6", "J5" }.Select(c => sheet.Cell(c).GetString()));
             Assert.Equal(70000, sheet.Cell("G6").GetDouble());
             await AssertConcurrentDownloadsSucceedAsync($"{Period(periodId)}/export");
         }
 
         [Fact]
-        public async Task J8_Refresh_ComparesWithTheCurrentPayments_AndLeavesReConciledRecordsOut()
+        public async Task Refresh_ComparesWithTheCurrentPayments_AndLeavesReConciledRecordsOut()
         {
-            await app.AddPaymentAsync(applicationId, "FT-J8-1", 150000, TestData.PaidTime);
-            await app.AddPaymentAsync(applicationId, "FT-J8-2", 80000, TestData.PaidTime.AddHours(1));
+            await app.AddPaymentAsync(applicationId, "FT-REF-1", 150000, TestData.PaidTime);
+            await app.AddPaymentAsync(applicationId, "FT-REF-2", 80000, TestData.PaidTime.AddHours(1));
             Guid periodId = await app.AddPeriodAsync(applicationId);
             await app.ImportAndWaitAsync(client, applicationId, periodId, TestData.ImportFile(
                 TestData.ImportHeader,
-                new object[] { "FT-J8-1", 150000, "05/03/2026 10:00:00", "Thanh toan don hang", "Thành công" },
-                new object[] { "FT-J8-2", 80000, "05/03/2026 11:00:00", "Thanh toan don hang", "Thành công" }));
+                new object[] { "FT-REF-1", 150000, "05/03/2026 10:00:00", "Thanh toan don hang", "Thành công" },
+                new object[] { "FT-REF-2", 80000, "05/03/2026 11:00:00", "Thanh toan don hang", "Thành công" }));
             Assert.True((await ResultAsync(periodId))[0].AutoCheckMatchResult.AmountMatch);
-            await app.QueryAsync<int>("UPDATE order_form_payment SET amount = 160000 WHERE application_id = @applicationId AND transaction_id = 'FT-J8-1' RETURNING 1", new { applicationId });
+            await app.QueryAsync<int>("UPDATE order_form_payment SET amount = 160000 WHERE application_id = @applicationId AND transaction_id = 'FT-REF-1' RETURNING 1", new { applicationId });
             await app.QueryAsync<int>(
-                "UPDATE order_form_payment_transaction_control SET status_enum_obj = @status WHERE application_id = @applicationId AND transaction_id = 'FT-J8-2' RETURNING 1",
+                "UPDATE order_form_payment_transaction_control SET status_enum_obj = @status WHERE application_id = @applicationId AND transaction_id = 'FT-REF-2' RETURNING 1",
                 new { applicationId, status = (int)PaymentStatusEnum.ReConciled });
 
             HttpResponseMessage response = await client.PostAsync($"{Period(periodId)}/refresh", null);
 
             PaymentTransactionControlResponseModel item = Assert.Single(JsonConvert.DeserializeObject<List<PaymentTransactionControlResponseModel>>(await response.Content.ReadAsStringAsync()));
-            Assert.Equal("FT-J8-1", item.TransactionId);
+            Assert.Equal("FT-REF-1", item.TransactionId);
             Assert.False(item.AutoCheckMatchResult.AmountMatch);
             Assert.True(item.AutoCheckMatchResult.DescriptionMatch);
         }
